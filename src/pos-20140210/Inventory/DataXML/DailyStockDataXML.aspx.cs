@@ -79,6 +79,9 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
                 case "updateStockCount":
                     UpdateStockCount();
                     break;
+                case "findMaterial":
+                    FindMaterial();
+                    break;
             }
         }
     }
@@ -493,6 +496,7 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
         int invId = int.Parse(Request.Params.Get("invId"));
 
         dtStockCountData = StockCardModule.DailyStockCountViewDetail(dbUtil, conn, dtStockCountColumn, invId, operationDate, 1, 1, 1, 1, "1");
+        Session["DailyStockCountData"] = dtStockCountData;
     }
     #region utility function
 
