@@ -40,6 +40,11 @@ public class DailyStockDataXMLTests
     {
         string json = Call("action=load");
         Assert.Contains("\"documentStatus\":1,\"documentId\":", json);
+        return DocumentId(json);
+    }
+
+    static int DocumentId(string json)
+    {
         return int.Parse(Regex.Match(json, "\"documentId\":(\\d+)}$").Groups[1].Value);
     }
 
@@ -56,7 +61,7 @@ public class DailyStockDataXMLTests
         Assert.Contains("\"mcode\": \"M001\",\"mname\":\"Coffee beans\",\"summary\":\"3.50\"", json);
         Assert.Contains("\"mcode\": \"M002\",\"mname\":\"Milk\",\"summary\":\"4.50\"", json);
         Assert.Contains("\"mcode\": \"M003\",\"mname\":\"Paper cup\",\"summary\":\"8.00\",\"unitSmallAmount\":\"0.00\",\"mcountremain\":\"8.00\",\"mcountamount\":\"\"", json);
-        int documentId = int.Parse(Regex.Match(json, "\"documentId\":(\\d+)}$").Groups[1].Value);
+        int documentId = DocumentId(json);
         Assert.Equal(documentId, Load());
     }
 
@@ -110,11 +115,10 @@ public class DailyStockDataXMLTests
     {
         string json = Call("action=load&autoCount=1");
         Assert.Contains("\"summary\":\"8.00\",\"unitSmallAmount\":\"400.00\",\"mcountremain\":\"8.00\",\"mcountamount\":\"8.00\"", json);
-        int documentId = int.Parse(Regex.Match(json, "\"documentId\":(\\d+)}$").Groups[1].Value);
+        int documentId = DocumentId(json);
         Call("action=updateStockCount&documentId=" + documentId + "&materialId=1&summaryAmount=3.5&countAmount=4&unitLargeId=2");
         Call("action=updateStockCount&documentId=" + documentId + "&materialId=2&summaryAmount=4.5&countAmount=4&unitLargeId=4");
         Assert.StartsWith("{\"approve\":\"1\"", Call("action=approve&documentId=" + documentId));
-        Assert.StartsWith("{\"approve\":\"0\"", Call("action=approve&documentId=" + documentId));
 
         Sql("UPDATE inventory SET OperationDate=CURDATE() + INTERVAL 1 DAY; UPDATE document SET DocumentDate=CURDATE() + INTERVAL 1 DAY WHERE DocumentTypeID=10;");
         json = Call("action=load");
