@@ -51,14 +51,13 @@ namespace InventoryStockCount
         {
             DocumentId = 0;
             DocumentDate = operationDate;
-            DataTable dt = dbUtil.List(conn, "SELECT DocumentID, DocumentStatus, Remark FROM document WHERE InventoryID=@inv AND DocumentTypeID=@type" +
+            DataTable dt = dbUtil.List(conn, "SELECT DocumentID, DocumentStatus FROM document WHERE InventoryID=@inv AND DocumentTypeID=@type" +
                 " AND DocumentDate=@date AND DocumentStatus<>99 ORDER BY DocumentID DESC LIMIT 1",
                 "@inv", invId, "@type", DocumentTypeId, "@date", operationDate.Date);
             if (dt.Rows.Count == 0)
                 return false;
             DocumentId = Convert.ToInt32(dt.Rows[0]["DocumentID"]);
             DocumentStatus = Convert.ToInt32(dt.Rows[0]["DocumentStatus"]);
-            Remark = dt.Rows[0]["Remark"].ToString();
             return DocumentStatus == 2;
         }
 
