@@ -80,6 +80,13 @@ public class DailyStockDataXMLTests
     }
 
     [Fact]
+    public void Load_WhenTheNewDocumentCannotBeSaved_AnswersTheSaveError()
+    {
+        Sql("CREATE TRIGGER refuse_document BEFORE INSERT ON document FOR EACH ROW SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT='refused';");
+        Assert.StartsWith("{\"save\":\"0\"", Call("action=load"));
+    }
+
+    [Fact]
     public void UpdateStockCount_StoresTheCountAndAnswersTheDifference()
     {
         int documentId = Load();

@@ -290,7 +290,7 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
         }
     }
 
-    protected void SaveStockCountMaterial()
+    protected bool SaveStockCountMaterial()
     {
         string autoCount = "0";
         try
@@ -329,7 +329,9 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
             Response.Clear();
             Response.ContentType = "application/json";
             Response.Write("{\"save\":\"0\", \"mesg\":\"Error! ไม่สามารถทำการบันทึกข้อมูลได้\", \"logPath\":\"../../LogFiles/WeeklyStockDataXML.txt\"}");
+            return false;
         }
+        return true;
     }
 
     protected void SaveData()
@@ -413,8 +415,8 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
                         GetDailyStockData(operationDate);
                         if (dtStockCountData.Rows.Count > 0)
                         {
-                            SaveStockCountMaterial();
-                            LoadData();
+                            if (SaveStockCountMaterial())
+                                LoadData();
                         }
                         else
                         {
