@@ -361,7 +361,7 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
         int invId = int.Parse(Request.Params.Get("invId"));
         int StaffID = int.Parse(Request.Params.Get("StaffID"));
 
-        InventoryStockCount.StockCountDaily posConrol = new InventoryStockCount.StockCountDaily(conn, invId);
+        InventoryStockCount.StockCountDaily posControl = new InventoryStockCount.StockCountDaily(conn, invId);
 
         DateTime operationDate;
 
@@ -374,7 +374,7 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
         int lastDayOfMonth = DateTime.DaysInMonth(year, month);
 
 
-        if (posConrol.CheckCountStockWeeklyDay(dbUtil, conn))
+        if (posControl.CheckCountStockWeeklyDay(dbUtil, conn))
         {
             Response.Clear();
             Response.ContentType = "application/json";
@@ -384,29 +384,29 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
 
 
         DateTime lastDailyStockCountDate = DateTime.Now;
-        bool lastDocTransfer = posConrol.CheckTransferDocument(dbUtil, conn, invId, ref lastDailyStockCountDate);
+        bool lastDocTransfer = posControl.CheckTransferDocument(dbUtil, conn, invId, ref lastDailyStockCountDate);
 
-        bool workingDoc = posConrol.GetWorkingStockDocument(dbUtil, conn, operationDate);
+        bool workingDoc = posControl.GetWorkingStockDocument(dbUtil, conn, operationDate);
 
 
         if (lastDocTransfer)
         {
-            if (lastDailyStockCountDate.Month == posConrol.DocumentDate.Month)
+            if (lastDailyStockCountDate.Month == posControl.DocumentDate.Month)
             {
-                if (lastDailyStockCountDate.Year == posConrol.DocumentDate.Year)
+                if (lastDailyStockCountDate.Year == posControl.DocumentDate.Year)
                 {
                     InventoryStockCount.Material stockCountMat = new InventoryStockCount.Material();
                     stockCountMat.DocumentTypeID = 24;
                     stockCountMat.DocumentTypeIdStr = "18,19";
-                    if (posConrol.DocumentId != 0)
+                    if (posControl.DocumentId != 0)
                     {
                         if (!workingDoc)
-                            RecalculateStockCount(invId, posConrol.DocumentId, StaffID, operationDate);
+                            RecalculateStockCount(invId, posControl.DocumentId, StaffID, operationDate);
 
                         List<Material> materialList = new List<Material>();
-                        materialList = stockCountMat.MaterialDailyList(dbUtil, conn, invId, posConrol.DocumentId);
+                        materialList = stockCountMat.MaterialDailyList(dbUtil, conn, invId, posControl.DocumentId);
                         GenerateXMLData(materialList,
-                            stockCountMat.Remark, posConrol.DocumentId, posConrol.DocumentStatus);
+                            stockCountMat.Remark, posControl.DocumentId, posControl.DocumentStatus);
                     }
                     else
                     {
