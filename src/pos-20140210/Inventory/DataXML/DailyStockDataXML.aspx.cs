@@ -23,8 +23,6 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
     DataTable dtStockCountData = new DataTable();
     int langId = 1;
 
-    IFormatProvider dateProvider = CultureInfo.InvariantCulture;
-
     private CultureInfo culture;
     FormatClass formatClass = new FormatClass();
     UtilityFunction posUtil = new UtilityFunction();
@@ -367,12 +365,6 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
 
         POSInventoryPOROModule.POSInventoryPOROModule inv = new POSInventoryPOROModule.POSInventoryPOROModule(dbUtil, conn, StaffID, invId, langId);
         operationDate = inv.Inventory_GetCurrentOperationDate(dbUtil, conn, invId);
-
-        int year = DateTime.Now.Year;
-        int month = DateTime.Now.Month;
-
-        int lastDayOfMonth = DateTime.DaysInMonth(year, month);
-
 
         if (posControl.CheckCountStockWeeklyDay(dbUtil, conn))
         {
