@@ -96,8 +96,7 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
         InventoryStockCount.Material stockCountMat = new InventoryStockCount.Material();
         stockCountMat.DocumentTypeID = 24;
         stockCountMat.DocumentTypeIdStr = "18,19";
-        List<Material> materialList = new List<Material>();
-        materialList = stockCountMat.MaterialDailyList(dbUtil, conn, invId, documentId);
+        List<Material> materialList = stockCountMat.MaterialDailyList(dbUtil, conn, invId, documentId);
 
         GetDailyStockCountColumn();
         GetDailyStockData(operationDate);
@@ -257,7 +256,7 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
         if (POSInventoryPOROModule.POSInventoryPOROModule.StockCount_AddDocDetail(dbUtil, conn, documentId, invId, materialId, summaryAmount, countAmount, unitLargeId, true, ref result))
         {
             string diffAmountFormat = 0.ToString(formatClass.MaterialQtyFormat, culture);
-            decimal diffAmount = Convert.ToDecimal(countAmount) - Convert.ToDecimal(summaryAmount);
+            decimal diffAmount = countAmount - summaryAmount;
             if (diffAmount < 0)
             {
                 diffAmountFormat = "<span>" + diffAmount.ToString(formatClass.MaterialQtyFormat, culture) + "</span>";
@@ -395,8 +394,7 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
                         if (!workingDoc)
                             RecalculateStockCount(invId, posControl.DocumentId, StaffID, operationDate);
 
-                        List<Material> materialList = new List<Material>();
-                        materialList = stockCountMat.MaterialDailyList(dbUtil, conn, invId, posControl.DocumentId);
+                        List<Material> materialList = stockCountMat.MaterialDailyList(dbUtil, conn, invId, posControl.DocumentId);
                         GenerateXMLData(materialList,
                             stockCountMat.Remark, posControl.DocumentId, posControl.DocumentStatus);
                     }
@@ -434,7 +432,7 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
             matCode = Request.Params.Get("matCode");
         if (Session["DailyStockCountData"] != null)
         {
-            dtStockCountData = ((DataTable)Session["DailyStockCountData"]);
+            dtStockCountData = (DataTable)Session["DailyStockCountData"];
             DataRow[] returnSearch = dtStockCountData.Select("MaterialCode='" + matCode.Replace("'", "''") + "'");
             StringBuilder returnList = new StringBuilder("{");
             if (returnSearch.Length > 0)
@@ -504,11 +502,9 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
             returnXML.Append("\"rows\":[");
             for (int i = 0; i <= dtStockCountData.Rows.Count - 1; i++)
             {
-                decimal ConvFactor = 0;
-                string Summary = "";
                 Decimal UnitSmallAmount = Convert.ToDecimal(dtStockCountData.Rows[i]["Summary"]);
-                ConvFactor = POSInventoryStockCardModule.StockCardModule.ConvertMaterialAmountInStockCountToStockCountUnit(dtStockCountData, i, "Summary");
-                Summary = ConvFactor.ToString(formatClass.MaterialQtyFormat, culture);
+                decimal ConvFactor = POSInventoryStockCardModule.StockCardModule.ConvertMaterialAmountInStockCountToStockCountUnit(dtStockCountData, i, "Summary");
+                string Summary = ConvFactor.ToString(formatClass.MaterialQtyFormat, culture);
                 returnXML.Append("{");
                 returnXML.Append("\"id\":\"" + (i + 1) + "\",");
                 returnXML.Append("\"mcode\": \"" + dtStockCountData.Rows[i]["MaterialCode"].ToString().Replace("\"", String.Empty).Replace("'", String.Empty).Replace("\t", string.Empty).Trim() + "\",");
@@ -576,15 +572,15 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
                 }
                 returnXML.Append("{");
                 returnXML.Append("\"id\":" + (k + 1) + ",");
-                returnXML.Append("\"mcode\": \"" + materialList[k].MaterialCode.ToString().Replace("\"", String.Empty).Replace("'", String.Empty).Replace("\t", string.Empty).Trim() + "\",");
-                returnXML.Append("\"mname\":\"" + materialList[k].MaterialName.ToString().Replace("\"", String.Empty).Replace("'", String.Empty).Replace("\t", string.Empty).Trim() + "\",");
+                returnXML.Append("\"mcode\": \"" + materialList[k].MaterialCode.Replace("\"", String.Empty).Replace("'", String.Empty).Replace("\t", string.Empty).Trim() + "\",");
+                returnXML.Append("\"mname\":\"" + materialList[k].MaterialName.Replace("\"", String.Empty).Replace("'", String.Empty).Replace("\t", string.Empty).Trim() + "\",");
                 returnXML.Append("\"summary\":\"" + materialList[k].ProductDiscountAmount.ToString(formatClass.MaterialQtyFormat, culture) + "\",");
                 returnXML.Append("\"unitSmallAmount\":\"" + materialList[k].UnitSmallAmount.ToString(formatClass.MaterialQtyFormat, culture) + "\",");//Summary on unitsmall
                 returnXML.Append("\"mcountremain\":\"" + materialList[k].ProductDiscountAmount.ToString(formatClass.MaterialQtyFormat, culture) + "\",");
                 returnXML.Append("\"mcountamount\":\"" + countAmountFormat + "\",");
                 returnXML.Append("\"mdiffdisplay\":\"" + diffAmountFormat + "\",");
                 returnXML.Append("\"mdiff\":\"" + materialList[k].DiffAmount.ToString(formatClass.MaterialQtyFormat, culture) + "\",");
-                returnXML.Append("\"munit\":\"" + materialList[k].MaterialUnitName.ToString().Replace("\"", String.Empty).Replace("'", String.Empty).Replace("\t", string.Empty).Trim() + "\",");
+                returnXML.Append("\"munit\":\"" + materialList[k].MaterialUnitName.Replace("\"", String.Empty).Replace("'", String.Empty).Replace("\t", string.Empty).Trim() + "\",");
                 returnXML.Append("\"mcostperunit\":\"\",");
                 returnXML.Append("\"mtotalcost\":\"\",");
                 returnXML.Append("\"mid\":\"" + materialList[k].MaterialId.ToString() + "\",");
