@@ -301,11 +301,11 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
         List<InventoryStockCount.Material> materialListXML = new List<InventoryStockCount.Material>();
         for (int r = 0; r < dtStockCountData.Rows.Count; r++)
         {
-            decimal ConvFactor = POSInventoryStockCardModule.StockCardModule.ConvertMaterialAmountInStockCountToStockCountUnit(dtStockCountData, r, "Summary");
+            decimal summaryInCountUnit = POSInventoryStockCardModule.StockCardModule.ConvertMaterialAmountInStockCountToStockCountUnit(dtStockCountData, r, "Summary");
             InventoryStockCount.Material materialInvent = new Material();
             materialInvent.MaterialId = int.Parse(dtStockCountData.Rows[r]["MaterialID"].ToString());
-            materialInvent.MaterialAmount = autoCount == "1" ? ConvFactor : -1;
-            materialInvent.MaterialCurrAmount = ConvFactor;
+            materialInvent.MaterialAmount = autoCount == "1" ? summaryInCountUnit : -1;
+            materialInvent.MaterialCurrAmount = summaryInCountUnit;
             materialInvent.MaterialUnitLargeId = int.Parse(dtStockCountData.Rows[r]["UnitLargeID"].ToString());
             materialListXML.Add(materialInvent);
         }
@@ -503,13 +503,13 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
             for (int i = 0; i <= dtStockCountData.Rows.Count - 1; i++)
             {
                 Decimal UnitSmallAmount = Convert.ToDecimal(dtStockCountData.Rows[i]["Summary"]);
-                decimal ConvFactor = POSInventoryStockCardModule.StockCardModule.ConvertMaterialAmountInStockCountToStockCountUnit(dtStockCountData, i, "Summary");
-                string Summary = ConvFactor.ToString(formatClass.MaterialQtyFormat, culture);
+                decimal summaryInCountUnit = POSInventoryStockCardModule.StockCardModule.ConvertMaterialAmountInStockCountToStockCountUnit(dtStockCountData, i, "Summary");
+                string Summary = summaryInCountUnit.ToString(formatClass.MaterialQtyFormat, culture);
                 returnXML.Append("{");
                 returnXML.Append("\"id\":\"" + (i + 1) + "\",");
                 returnXML.Append("\"mcode\": \"" + dtStockCountData.Rows[i]["MaterialCode"].ToString().Replace("\"", String.Empty).Replace("'", String.Empty).Replace("\t", string.Empty).Trim() + "\",");
                 returnXML.Append("\"mname\":\"" + dtStockCountData.Rows[i]["MaterialName"].ToString().Replace("\"", String.Empty).Replace("'", String.Empty).Replace("\t", string.Empty).Trim() + "\",");
-                returnXML.Append("\"summary\":\"" + ConvFactor.ToString(formatClass.MaterialQtyFormat, culture) + "\",");
+                returnXML.Append("\"summary\":\"" + summaryInCountUnit.ToString(formatClass.MaterialQtyFormat, culture) + "\",");
                 returnXML.Append("\"unitSmallAmount\":\"" + UnitSmallAmount.ToString(formatClass.MaterialQtyFormat, culture) + "\",");//Summary on unitsmall
                 returnXML.Append("\"mcountremain\":\"" + Summary + "\",");
                 returnXML.Append("\"mcountamount\":\"" + Summary + "\",");
