@@ -16,7 +16,6 @@ namespace InventoryStockCount
         public string MaterialName { get; set; }
         public decimal MaterialAmount { get; set; }     // counted, -1 when not counted yet
         public decimal MaterialCurrAmount { get; set; }
-        public decimal ProductDiscountAmount { get; set; }
         public decimal UnitSmallAmount { get; set; }
         public decimal DiffAmount { get; set; }
         public string MaterialUnitName { get; set; }
@@ -49,7 +48,6 @@ namespace InventoryStockCount
                 material.MaterialName = row["MaterialName"].ToString();
                 material.MaterialAmount = Convert.ToDecimal(row["ProductAmount"]);
                 material.MaterialCurrAmount = Convert.ToDecimal(row["ProductCurrAmount"]);
-                material.ProductDiscountAmount = material.MaterialCurrAmount;
                 material.unitSmallRatio = Convert.ToDecimal(row["UnitSmallRatio"]);
                 material.UnitSmallAmount = material.MaterialCurrAmount * material.unitSmallRatio;
                 material.DiffAmount = material.MaterialAmount >= 0 ? material.MaterialAmount - material.MaterialCurrAmount : 0;

@@ -574,9 +574,9 @@ public partial class Inventory_DataXML_DailyStockDataXML : System.Web.UI.Page
                 returnXML.Append("\"id\":" + (k + 1) + ",");
                 returnXML.Append("\"mcode\": \"" + materialList[k].MaterialCode.Replace("\"", String.Empty).Replace("'", String.Empty).Replace("\t", string.Empty).Trim() + "\",");
                 returnXML.Append("\"mname\":\"" + materialList[k].MaterialName.Replace("\"", String.Empty).Replace("'", String.Empty).Replace("\t", string.Empty).Trim() + "\",");
-                returnXML.Append("\"summary\":\"" + materialList[k].ProductDiscountAmount.ToString(formatClass.MaterialQtyFormat, culture) + "\",");
+                returnXML.Append("\"summary\":\"" + materialList[k].MaterialCurrAmount.ToString(formatClass.MaterialQtyFormat, culture) + "\",");
                 returnXML.Append("\"unitSmallAmount\":\"" + materialList[k].UnitSmallAmount.ToString(formatClass.MaterialQtyFormat, culture) + "\",");//Summary on unitsmall
-                returnXML.Append("\"mcountremain\":\"" + materialList[k].ProductDiscountAmount.ToString(formatClass.MaterialQtyFormat, culture) + "\",");
+                returnXML.Append("\"mcountremain\":\"" + materialList[k].MaterialCurrAmount.ToString(formatClass.MaterialQtyFormat, culture) + "\",");
                 returnXML.Append("\"mcountamount\":\"" + countAmountFormat + "\",");
                 returnXML.Append("\"mdiffdisplay\":\"" + diffAmountFormat + "\",");
                 returnXML.Append("\"mdiff\":\"" + materialList[k].DiffAmount.ToString(formatClass.MaterialQtyFormat, culture) + "\",");
